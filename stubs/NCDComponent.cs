@@ -111,6 +111,7 @@ namespace NCD
         /// </summary>
         public void SelectBank(int bank)
         {
+            // a command to a port that isn't open fails
             var board = this._component.Board;
             this._bank = bank;
         }
