@@ -44,6 +44,10 @@ namespace Eth16.Relay.Tests
             NCD.NCDComponent.PowerCycle("127.0.0.1");
 
             Assert.Equal(new byte[] { 0x20, 0x10 }, Host.Board("127.0.0.1"));
+
+            // the first switch after the power-up leaves the relays that it does not address as they are
+            Host.Put(controller, device.Id, true, 0, false, 0);
+            Assert.Equal(new byte[] { 0x21, 0x10 }, Host.Board("127.0.0.1"));
         }
 
         [Fact]

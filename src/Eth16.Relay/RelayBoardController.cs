@@ -102,6 +102,7 @@ namespace Eth16.Relay
                     //since we're going to ignore it if we don't change this state
                     //this state is the important one and will be changed
                     //a little later kind of after relevant actions happen
+                    _relayStates = (uint)(states[0] | (states[1] << 8));
                     foreach (int i in contract.OutputIds)
                     {
                         int output = i;
