@@ -5,7 +5,6 @@ using System.Text;
 using System.Net.NetworkInformation;
 using System.Net;
 using System.Runtime.InteropServices;
-using Infinias.EAC.RuleAction.Discovery;
 using log4net;
 
 namespace Eth16.Relay
@@ -58,17 +57,14 @@ namespace Eth16.Relay
 					Port = 2101
 				};
 
-				List<NameValuePair> items = new List<NameValuePair>();
 				for (int i = 0; i < 16; i++)
                 {
-					items.Add(new NameValuePair(string.Format("Output {0}", i + 1), i));
 					relay.OutputList.Add(new Output(i, false));
 				}
 
 				yield return relay;
 			}
 			
-           IPAddress inputIP = IPAddress.Parse(currentIPAddress);            
 			long currentIP = IPAddressExtensions.ToInt64Reversed(IPAddress.Parse(currentIPAddress));
 			currentIP++;
 			if (currentIP > endAddress)				
@@ -101,7 +97,7 @@ namespace Eth16.Relay
 			System.Net.IPAddress lookUpIp = System.Net.IPAddress.Parse(ipAddress);
 			Byte[] macAbytes = new Byte[6];
 			int length = macAbytes.Length;
-			int result = SendARP(GetAddressBytesAsInt(lookUpIp), 0, macAbytes, ref length);
+			SendARP(GetAddressBytesAsInt(lookUpIp), 0, macAbytes, ref length);
 		
 			macAddress = BitConverter.ToString(macAbytes, 0, 6);
 			return macAddress;

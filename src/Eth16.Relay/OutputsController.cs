@@ -70,7 +70,6 @@ namespace Eth16.Relay
             {
                 foreach (var persistantInstance in persistantInstances)
                 {
-                    var d = persistantInstance.DeviceConfiguration;
                     var discovered = this.GetDeviceFromId(persistantInstance.Id);
 
                     if (discovered == null)
@@ -206,7 +205,6 @@ namespace Eth16.Relay
         public string PutOutputs()
         {
             string response = string.Empty;
-            string request = string.Empty;
 
             try
             {
