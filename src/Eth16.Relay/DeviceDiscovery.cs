@@ -70,7 +70,7 @@ namespace Eth16.Relay
 			if (currentIP > endAddress)				
 				break;
 
-			byte[] rebuildIP = BitConverter.GetBytes((long)currentIP);
+			byte[] rebuildIP = BitConverter.GetBytes(currentIP);
 			currentIPAddress = string.Format("{3}.{2}.{1}.{0}", rebuildIP[0], rebuildIP[1], rebuildIP[2], rebuildIP[3]) ;			
 		}				
 	}

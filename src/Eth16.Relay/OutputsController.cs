@@ -493,10 +493,9 @@ namespace Eth16.Relay
         {
             try
             {
-                var outputlist = dev.OutputList;
                 List<int> deEnergizedOutputs = new List<int>();
                 List<int> energizedOutputs = new List<int>();
-                foreach (var output in outputlist)
+                foreach (var output in dev.OutputList)
                 {
                     if (output.NormallyClosed)
                     {

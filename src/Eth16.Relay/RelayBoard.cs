@@ -103,9 +103,8 @@ namespace Eth16.Relay
                     //this state is the important one and will be changed
                     //a little later kind of after relevant actions happen
                     _relayStates = (uint)(states[0] | (states[1] << 8));
-                    foreach (int i in contract.OutputIds)
+                    foreach (int output in contract.OutputIds)
                     {
-                        int output = i;
                         UpdateRelayState(contract.Energized, output);
                     }
 
@@ -116,9 +115,8 @@ namespace Eth16.Relay
 
                     //loop the outputs to see which one must be energized for a period of time
                     //then de-energized
-                    foreach (int i in contract.OutputIds)
+                    foreach (int output in contract.OutputIds)
                     {
-                        int output = i;
                         int bank = (output / 8) + 1;
                         int spot = output % 8;
 
@@ -138,7 +136,7 @@ namespace Eth16.Relay
                         //but if there was nothing there already or no applicable timer info
                         //query the device for the current state and save that into the object (if finite)
                             byte controlByte = (bank == 1) ? states[0] : states[1];
-                            int currentState = ((controlByte & (byte)(1 << spot)) > 0) ? 1 : 0;
+                            int currentState = ((controlByte & (1 << spot)) > 0) ? 1 : 0;
 
                             Log.DebugFormat("Checking for current state of Output {0}, which is {1}", output, currentState);
 
@@ -336,17 +334,17 @@ namespace Eth16.Relay
                     {
                         UpdateRelayState(data.Energized, i);
 
-                        Bank = ((int)(i) / 8) + 1;
-                        Spot = (int)(i) % 8;
+                        Bank = (i / 8) + 1;
+                        Spot = i % 8;
 
                         Log.DebugFormat("EnergizeElapsed: Changing output {0} to {1}", i, data.Energized);
                         if (data.Energized)
                         {
-                            _relays.ProXR.RelayBanks.TurnOnRelayInBank((byte)(Spot), (byte)Bank);
+                            _relays.ProXR.RelayBanks.TurnOnRelayInBank((byte)Spot, (byte)Bank);
                         }
                         else
                         {
-                            _relays.ProXR.RelayBanks.TurnOffRelayInBank((byte)(Spot), (byte)Bank);
+                            _relays.ProXR.RelayBanks.TurnOffRelayInBank((byte)Spot, (byte)Bank);
                         }
                     }
                 }

@@ -225,9 +225,7 @@ namespace Eth16.Relay
 
         internal void GetMacAddress()
         {
-            string macAddress = DeviceDiscovery.DiscoverMacAddress(IPAddress);
-
-            MacAddress = macAddress;
+            MacAddress = DeviceDiscovery.DiscoverMacAddress(IPAddress);
         }
     }
 }
