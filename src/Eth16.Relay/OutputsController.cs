@@ -141,12 +141,12 @@ namespace Eth16.Relay
                 // found a new device, create a root node for it
 
                 //create the essential Output list
-                List<Output> OutputList = new List<Output>();
+                List<Output> outputList = new List<Output>();
                 List<NameValuePair> outputListItems = new List<NameValuePair>();
                 for (int i = 0; i < 16; i++)
                 {
-                    OutputList.Add(new Output(i, false));
-                    outputListItems.Add(new NameValuePair(string.Format("Output {0}", i + 1), OutputList[i].Number));
+                    outputList.Add(new Output(i, false));
+                    outputListItems.Add(new NameValuePair(string.Format("Output {0}", i + 1), outputList[i].Number));
                 }
 
                 instance.DeviceConfiguration = new DeviceConfiguration(null
@@ -314,10 +314,10 @@ namespace Eth16.Relay
                     catch
                     {
                         //This device already existed, stop the original thread and start a new one
-                        var existingContract_ = _deviceCreateDictionary[id];
+                        var existingContract = _deviceCreateDictionary[id];
 
                         //cleanup the previous thread, as it's now irrelevant
-                        existingContract_.Thread.Abort();
+                        existingContract.Thread.Abort();
                         Thread.Sleep(1000);
 
                         _deviceCreateDictionary.Remove(id);

@@ -327,24 +327,24 @@ namespace Eth16.Relay
 
                     //touch both banks->the state not altered within this end-cycle-operation
                     //will be written back unaltered
-                    int Bank = 0;
-                    int Spot = 0;
+                    int bank = 0;
+                    int spot = 0;
 
                     foreach (int i in data.OutputIds)
                     {
                         UpdateRelayState(data.Energized, i);
 
-                        Bank = (i / 8) + 1;
-                        Spot = i % 8;
+                        bank = (i / 8) + 1;
+                        spot = i % 8;
 
                         Log.DebugFormat("EnergizeElapsed: Changing output {0} to {1}", i, data.Energized);
                         if (data.Energized)
                         {
-                            _relays.ProXR.RelayBanks.TurnOnRelayInBank((byte)Spot, (byte)Bank);
+                            _relays.ProXR.RelayBanks.TurnOnRelayInBank((byte)spot, (byte)bank);
                         }
                         else
                         {
-                            _relays.ProXR.RelayBanks.TurnOffRelayInBank((byte)Spot, (byte)Bank);
+                            _relays.ProXR.RelayBanks.TurnOffRelayInBank((byte)spot, (byte)bank);
                         }
                     }
                 }
