@@ -57,7 +57,7 @@ namespace Eth16.Relay
 					Port = 2101
 				};
 
-				for (int i = 0; i < 16; i++)
+				for (int i = 0; i < relay.OutputCount; i++)
                 {
 					relay.OutputList.Add(new Output(i, false));
 				}

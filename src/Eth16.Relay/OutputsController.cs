@@ -143,7 +143,7 @@ namespace Eth16.Relay
                 //create the essential Output list
                 List<Output> outputList = new List<Output>();
                 List<NameValuePair> outputListItems = new List<NameValuePair>();
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < instance.OutputCount; i++)
                 {
                     outputList.Add(new Output(i, false));
                     outputListItems.Add(new NameValuePair(string.Format("Output {0}", i + 1), outputList[i].Number));
